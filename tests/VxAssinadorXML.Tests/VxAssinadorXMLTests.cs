@@ -12,8 +12,10 @@ namespace VxAssinadorLibrary.Tests
     [Collection("Certificado")]
     public class VxAssinadorXMLTests
     {
+        private const string NsAbrasf = "http://www.abrasf.org.br/nfse.xsd";
+
         private const string XmlAbrasf =
-            "<EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps Id=\"L1\"><NumeroLote>1</NumeroLote>" +
+            "<EnviarLoteRpsEnvio xmlns=\"" + NsAbrasf + "\"><LoteRps Id=\"L1\"><NumeroLote>1</NumeroLote>" +
             "<ListaRps><Rps><InfRps Id=\"R1\"><Numero>1</Numero></InfRps></Rps></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
 
         private const string XmlPrefixado = "<p:Pedido xmlns:p=\"urn:teste\"><p:Dados Id=\"D1\"><p:Valor>10</p:Valor></p:Dados></p:Pedido>";
@@ -21,6 +23,7 @@ namespace VxAssinadorLibrary.Tests
         private const string PathRps = "/EnviarLoteRpsEnvio/LoteRps/ListaRps/Rps";
         private const string PathInfRps = PathRps + "/InfRps";
         private const string PathNsRps = "/ns:EnviarLoteRpsEnvio/ns:LoteRps/ns:ListaRps/ns:Rps";
+        private const string PathNsInfRps = PathNsRps + "/ns:InfRps";
 
         private readonly CertificadoFixture fixture;
         private readonly VxAssinadorXML assinador = new VxAssinadorXML();
@@ -58,7 +61,7 @@ namespace VxAssinadorLibrary.Tests
                 case "AssinaXml": return assinador.AssinaXml(xml, pai, tag, subject);
                 case "AssinaXmlSemInserirNameSpace": return assinador.AssinaXmlSemInserirNameSpace(xml, pai, tag, subject);
                 case "AssinaXmlAntigo": return assinador.AssinaXmlAntigo(xml, pai, tag, subject);
-                default: return assinador.AssinaXmlNamespace(xml, pai, tag, subject, "http://www.abrasf.org.br/nfse.xsd");
+                default: return assinador.AssinaXmlNamespace(xml, pai, tag, subject, NsAbrasf);
             }
         }
 
@@ -77,7 +80,7 @@ namespace VxAssinadorLibrary.Tests
         [Fact]
         public void AssinaXmlSemInserirNameSpaceUsaOsPathsComoVieram()
         {
-            VerificaAssinatura(assinador.AssinaXmlSemInserirNameSpace(XmlAbrasf, PathNsRps, PathNsRps + "/ns:InfRps", fixture.Subject), "Rps", "R1");
+            VerificaAssinatura(assinador.AssinaXmlSemInserirNameSpace(XmlAbrasf, PathNsRps, PathNsInfRps, fixture.Subject), "Rps", "R1");
         }
 
         [Fact]
@@ -90,7 +93,7 @@ namespace VxAssinadorLibrary.Tests
         public void AssinaXmlNamespaceAssinaOLote()
         {
             string path = "/EnviarLoteRpsEnvio/LoteRps";
-            VerificaAssinatura(assinador.AssinaXmlNamespace(XmlAbrasf, path, path, fixture.Subject, "http://www.abrasf.org.br/nfse.xsd"), "LoteRps", "L1");
+            VerificaAssinatura(assinador.AssinaXmlNamespace(XmlAbrasf, path, path, fixture.Subject, NsAbrasf), "LoteRps", "L1");
         }
 
         [Fact]
@@ -107,16 +110,16 @@ namespace VxAssinadorLibrary.Tests
         [InlineData("AssinaXmlNamespace")]
         public void ErrosLevantamAsExcecoesDoComponente(string metodo)
         {
-            Assert.Throws<VxFalhaAoCarregarCertificadoException>(() => Assina(metodo, XmlAbrasf, PathNsRps, PathNsRps + "/ns:InfRps", "CN=Inexistente-" + Guid.NewGuid()));
-            Assert.Throws<VxXmlMalFormadoException>(() => Assina(metodo, "<EnviarLoteRpsEnvio><LoteRps>", PathNsRps, PathNsRps + "/ns:InfRps", fixture.Subject));
+            Assert.Throws<VxFalhaAoCarregarCertificadoException>(() => Assina(metodo, XmlAbrasf, PathNsRps, PathNsInfRps, "CN=Inexistente-" + Guid.NewGuid()));
+            Assert.Throws<VxXmlMalFormadoException>(() => Assina(metodo, "<EnviarLoteRpsEnvio><LoteRps>", PathNsRps, PathNsInfRps, fixture.Subject));
 
-            var semPai = Assert.Throws<VxTagPaiAssinaturaInexistenteException>(() => Assina(metodo, XmlAbrasf, "/ns:EnviarLoteRpsEnvio/ns:Lote", PathNsRps + "/ns:InfRps", fixture.Subject));
+            var semPai = Assert.Throws<VxTagPaiAssinaturaInexistenteException>(() => Assina(metodo, XmlAbrasf, "/ns:EnviarLoteRpsEnvio/ns:Lote", PathNsInfRps, fixture.Subject));
             Assert.Equal("/ns:EnviarLoteRpsEnvio/ns:Lote", semPai.NomeTagPaiAssinatura);
 
             var semTag = Assert.Throws<VxTagAssinaturaInexistenteException>(() => Assina(metodo, XmlAbrasf, PathNsRps, PathNsRps + "/ns:Inf", fixture.Subject));
             Assert.Equal(PathNsRps + "/ns:Inf", semTag.NomeTagAssinatura);
 
-            Assert.Throws<VxFalhaAssinaturaException>(() => Assina(metodo, XmlAbrasf, PathNsRps, PathNsRps + "/ns:InfRps", fixture.SubjectSemChave));
+            Assert.Throws<VxFalhaAssinaturaException>(() => Assina(metodo, XmlAbrasf, PathNsRps, PathNsInfRps, fixture.SubjectSemChave));
         }
     }
 }

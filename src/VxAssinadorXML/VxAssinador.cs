@@ -364,7 +364,7 @@ namespace VxAssinadorLibrary
             tagPaiAssinatura = xmlDoc.DocumentElement;
             namespaceMgr = new XmlNamespaceManager(xmlDoc.NameTable);
             nsPaiAssinatura = (!String.IsNullOrEmpty(tagPaiAssinatura.Prefix) ? tagPaiAssinatura.Prefix : "ns");
-            namespaceMgr.AddNamespace(nsPaiAssinatura, tagPaiAssinatura.NamespaceURI);
+            namespaceMgr.AddNamespace(nsPaiAssinatura, nameSpace);
 
             pathPaiAssinatura = InsereNamespacePathAntigo(pathTagPaiAssinatura, nsPaiAssinatura);
             pathAssinatura = InsereNamespacePathAntigo(pathTagAssinar, nsPaiAssinatura);

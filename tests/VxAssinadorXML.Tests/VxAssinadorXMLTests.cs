@@ -94,6 +94,10 @@ namespace VxAssinadorLibrary.Tests
         {
             string path = "/EnviarLoteRpsEnvio/LoteRps";
             VerificaAssinatura(assinador.AssinaXmlNamespace(XmlAbrasf, path, path, fixture.Subject, NsAbrasf), "LoteRps", "L1");
+
+            // A raiz não tem namespace; o lote está no namespace passado.
+            string xmlLoteNoNamespace = "<Envio><LoteRps xmlns=\"" + NsAbrasf + "\" Id=\"L2\"><NumeroLote>2</NumeroLote></LoteRps></Envio>";
+            VerificaAssinatura(assinador.AssinaXmlNamespace(xmlLoteNoNamespace, "./LoteRps", "./LoteRps", fixture.Subject, NsAbrasf), "LoteRps", "L2");
         }
 
         [Fact]

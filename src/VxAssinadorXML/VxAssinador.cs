@@ -183,8 +183,7 @@ namespace VxAssinadorLibrary
             foreach (KeyValuePair<string, string> kvp in tagPaiAssinatura.CreateNavigator().GetNamespacesInScope(System.Xml.XmlNamespaceScope.Local))
             {
                 var nsKey = (!String.IsNullOrEmpty(kvp.Key) ? kvp.Key : "ns");
-                var nsValue = kvp.Value;
-                namespaceMgr.AddNamespace(nsKey, nsValue);
+                namespaceMgr.AddNamespace(nsKey, kvp.Value);
             }
 
             pathPaiAssinatura = InsereNamespacePath(pathTagPaiAssinatura, "ns");
@@ -275,8 +274,7 @@ namespace VxAssinadorLibrary
             foreach (KeyValuePair<string, string> kvp in tagPaiAssinatura.CreateNavigator().GetNamespacesInScope(System.Xml.XmlNamespaceScope.Local))
             {
                 var nsKey = (!String.IsNullOrEmpty(kvp.Key) ? kvp.Key : "ns");
-                var nsValue = kvp.Value;
-                namespaceMgr.AddNamespace(nsKey, nsValue);
+                namespaceMgr.AddNamespace(nsKey, kvp.Value);
             }
 
             pathPaiAssinatura = pathTagPaiAssinatura;

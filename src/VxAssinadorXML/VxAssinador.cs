@@ -207,9 +207,9 @@ namespace VxAssinadorLibrary
                 foreach (XmlAttribute xmlAtr in tagPaiAssinatura.SelectSingleNode(pathAssinatura, namespaceMgr).Attributes)
                     if (xmlAtr.Name.ToLower() == "id")
                         reference.Uri = "#" + xmlAtr.InnerText;
-                var est = new XmlDsigEnvelopedSignatureTransform();
+                var envelopedSignatureTransform = new XmlDsigEnvelopedSignatureTransform();
 
-                reference.AddTransform(est);
+                reference.AddTransform(envelopedSignatureTransform);
 
                 XmlDsigC14NTransform c14NTransform = new XmlDsigC14NTransform();
                 reference.AddTransform(c14NTransform);
@@ -298,9 +298,9 @@ namespace VxAssinadorLibrary
                 foreach (XmlAttribute xmlAtr in tagPaiAssinatura.SelectSingleNode(pathAssinatura, namespaceMgr).Attributes)
                     if (xmlAtr.Name.ToLower() == "id")
                         reference.Uri = "#" + xmlAtr.InnerText;
-                var est = new XmlDsigEnvelopedSignatureTransform();
+                var envelopedSignatureTransform = new XmlDsigEnvelopedSignatureTransform();
 
-                reference.AddTransform(est);
+                reference.AddTransform(envelopedSignatureTransform);
 
                 XmlDsigC14NTransform c14NTransform = new XmlDsigC14NTransform();
                 reference.AddTransform(c14NTransform);
